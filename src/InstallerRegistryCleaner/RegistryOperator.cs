@@ -1,0 +1,25 @@
+using Microsoft.Win32;
+using System.IO;
+
+namespace Lorviza.WpfAsystentRecoveryTools.Modules.InstallerRegistryCleaner
+{
+    internal class RegistryOperator
+    {
+        public bool KeyExists()
+        {
+            var key = Registry.CurrentUser.OpenSubKey(RegistryPaths.WpfAsystentInstallerPath);
+            var exists = key != null;
+            return exists;
+        }
+
+        /// <summary>
+        /// Returns the "Path" value as text, or null when the key or the value is missing.
+        /// </summary>
+        public string GetPathValue()
+        {
+            var key = Registry.CurrentUser.OpenSubKey(RegistryPaths.WpfAsystentInstallerPath);
+            var value = key?.GetValue("Path");
+            return value?.ToString();
+        }
+    }
+}
