@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Lorviza.WpfAsystentRecoveryTools
+{
+    public partial class App : Application
+    {
+    }
+}
