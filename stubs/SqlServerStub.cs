@@ -139,7 +139,9 @@ namespace WpfAsystentRecoveryTools.Tests
                 var header = ReadExactly(stream, 8);
                 type = header[0];
                 status = header[1];
-                message.Write(ReadExactly(stream, (header[2] << 8 | header[3]) - 8), 0, (header[2] << 8 | header[3]) - 8);
+                // The packet length is big-endian and counts the header.
+                var length = (header[2] << 8 | header[3]) - 8;
+                message.Write(ReadExactly(stream, length), 0, length);
             }
             while ((status & 0x01) == 0);
 
