@@ -37,7 +37,7 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.InstallerRegistryCleaner
         {
             // A null key means the installer key is absent for the current user, which is reported
             // as a warning, not an error.
-            var key = Registry.CurrentUser.OpenSubKey(path);
+            using var key = Registry.CurrentUser.OpenSubKey(path);
 
             if (key == null)
             {
@@ -107,7 +107,7 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.InstallerRegistryCleaner
             {
                 // Builds the hive-relative path, e.g. SID + Software\Microsoft\Installer\Products.
                 var subkey = Path.Combine(skn, path);
-                var key = Registry.Users.OpenSubKey(subkey);
+                using var key = Registry.Users.OpenSubKey(subkey);
 
                 if (key == null)
                 {
@@ -155,7 +155,7 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.InstallerRegistryCleaner
                 // OperationCanceledException out of the scan.
                 ct.ThrowIfCancellationRequested();
 
-                var product = productsKey.OpenSubKey(productSubkeyName);
+                using var product = productsKey.OpenSubKey(productSubkeyName);
                 
                 if (product == null || product.GetValueNames().Contains(ProductNameKey) == false)
                 {
@@ -176,7 +176,7 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.InstallerRegistryCleaner
         private void DeleteNodes(string[] nodes, string path)
         {
             // Opened writable here, separately from the read-only key used for the scan.
-            var rootKey = Registry.Users.OpenSubKey(path, true);
+            using var rootKey = Registry.Users.OpenSubKey(path, true);
 
             if (rootKey == null)
             {
@@ -187,7 +187,9 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.InstallerRegistryCleaner
             {
                 // A node already gone since the scan is skipped, so the throwing delete below
                 // never fires on a missing key.
-                if (rootKey.OpenSubKey(node) == null)
+                using var nodeKey = rootKey.OpenSubKey(node);
+
+                if (nodeKey == null)
                 {
                     continue;
                 }

@@ -7,7 +7,7 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.InstallerRegistryCleaner
     {
         public bool KeyExists()
         {
-            var key = Registry.CurrentUser.OpenSubKey(RegistryPaths.WpfAsystentInstallerPath);
+            using var key = Registry.CurrentUser.OpenSubKey(RegistryPaths.WpfAsystentInstallerPath);
             var exists = key != null;
             return exists;
         }
@@ -17,7 +17,7 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.InstallerRegistryCleaner
         /// </summary>
         public string GetPathValue()
         {
-            var key = Registry.CurrentUser.OpenSubKey(RegistryPaths.WpfAsystentInstallerPath);
+            using var key = Registry.CurrentUser.OpenSubKey(RegistryPaths.WpfAsystentInstallerPath);
             var value = key?.GetValue("Path");
             return value?.ToString();
         }

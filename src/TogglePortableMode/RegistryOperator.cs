@@ -11,7 +11,7 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.TogglePortableMode
 
         public bool KeyExists()
         {
-            var key = Registry.CurrentUser.OpenSubKey(_path);
+            using var key = Registry.CurrentUser.OpenSubKey(_path);
 
             var exists = key != null;
 
@@ -24,7 +24,7 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.TogglePortableMode
         /// </summary>
         public bool? ValueExists()
         {
-            var key = Registry.CurrentUser.OpenSubKey(_path);
+            using var key = Registry.CurrentUser.OpenSubKey(_path);
             var value = key?.GetValue("portable");
 
             if (value == null)
@@ -40,13 +40,13 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.TogglePortableMode
         /// </summary>
         public void EnablePortableMode()
         {
-            var key = Registry.CurrentUser.OpenSubKey(_path, writable: true);
+            using var key = Registry.CurrentUser.OpenSubKey(_path, writable: true);
             key.SetValue(name:"portable", @"True");
         }
 
         public void DisablePortableMode()
         {
-            var key = Registry.CurrentUser.OpenSubKey(_path, writable: true);
+            using var key = Registry.CurrentUser.OpenSubKey(_path, writable: true);
             key.SetValue("portable", "False");
         }
     }
