@@ -16,10 +16,11 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.TogglePortableMode
             var startInfo = new ProcessStartInfo
             {
                 FileName = "powershell.exe",
-                Arguments = $"Get-ChildItem -Path '{escapedPath}' -Recurse | Unblock-File",
+                Arguments = $"Get-ChildItem -LiteralPath '{escapedPath}' -Recurse | Unblock-File",
                 UseShellExecute = false
             };
-            Process.Start(startInfo)?.WaitForExit();
+            using var process = Process.Start(startInfo);
+            process?.WaitForExit();
         }
     }
 }
