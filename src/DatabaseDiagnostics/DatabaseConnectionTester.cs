@@ -95,8 +95,7 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.DatabaseDiagnostics
         /// </summary>
         private static void CheckServerConnection(MsSqlConnectionConfig config)
         {
-            var connString = config.PlainServerConnectionString;
-            var conn = new SqlConnection(connString);
+            var conn = new SqlConnection(config.PlainServerConnectionString);
             conn.Open();
             conn.Close();
         }
@@ -107,8 +106,7 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.DatabaseDiagnostics
             {
                 // A missing WersjaDb row gives a placeholder text instead of an exception.
                 var wersja = dbContext.Konfiguracja.FirstOrDefault(_ => _.Pole == @"WersjaDb");
-                var result = wersja?.Wartosc ?? @"[nie znaleziono wiersza]";
-                return result;
+                return wersja?.Wartosc ?? @"[nie znaleziono wiersza]";
             }
         }
 

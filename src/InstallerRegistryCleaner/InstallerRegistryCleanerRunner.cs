@@ -88,10 +88,9 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.InstallerRegistryCleaner
             {
                 // Each hive is asked separately, so the user confirms deletion once per hive with
                 // matches.
-                bool success = TryDelete(ct, subkeyName, path);
                 // Only counts hives that had matching nodes, whether or not the user agreed to
                 // delete them.
-                nodesFound |= success;
+                nodesFound |= TryDelete(ct, subkeyName, path);
             }
 
             if (!nodesFound)

@@ -8,8 +8,7 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.InstallerRegistryCleaner
         public bool KeyExists()
         {
             using var key = Registry.CurrentUser.OpenSubKey(RegistryPaths.WpfAsystentInstallerPath);
-            var exists = key != null;
-            return exists;
+            return key != null;
         }
 
         /// <summary>

@@ -29,10 +29,10 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.LogLevelSetter
         {
             try
             {
-                var _ = XDocument.Load(ConfigFilePath);
+                XDocument.Load(ConfigFilePath);
                 return true;
             }
-            catch (XmlException _)
+            catch (XmlException)
             {
                 return false;
             }

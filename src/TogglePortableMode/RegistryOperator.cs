@@ -13,9 +13,7 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.TogglePortableMode
         {
             using var key = Registry.CurrentUser.OpenSubKey(_path);
 
-            var exists = key != null;
-
-            return exists;
+            return key != null;
         }
 
         /// <summary>
