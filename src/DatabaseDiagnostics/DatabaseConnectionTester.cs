@@ -23,32 +23,32 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.DatabaseDiagnostics
 
             try
             {
-                sb.Append($@"[DNS] Sprawdzanie hosta... ");
+                sb.Append(@"[DNS] Sprawdzanie hosta... ");
                 // DNS errors are returned as text, so a failed lookup does not stop the later
                 // checks.
                 var ip = await GetServerIp(config);
-                sb.AppendLine($"{ip}");
+                sb.AppendLine(ip);
 
-                sb.Append($@"[SqlConnection] Sprawdzanie połączenia z serwerem... ");
+                sb.Append(@"[SqlConnection] Sprawdzanie połączenia z serwerem... ");
                 // Opens against the server only, so a failure here points at the server or login
                 // rather than the database.
                 CheckServerConnection(config);
-                sb.AppendLine($"OK");
+                sb.AppendLine(@"OK");
 
-                sb.Append($@"[SqlConnection] Sprawdzanie wersji bazy danych... ");
+                sb.Append(@"[SqlConnection] Sprawdzanie wersji bazy danych... ");
                 // Reading the version both by plain SQL and through Entity Framework separates
                 // database problems from model or mapping problems.
                 var versionNumber = await GetVersionNumberSql(config, ct);
-                sb.AppendLine($"{versionNumber}");
+                sb.AppendLine(versionNumber);
 
-                sb.Append($@"[Entity Framework] Sprawdzanie wersji bazy danych... ");
+                sb.Append(@"[Entity Framework] Sprawdzanie wersji bazy danych... ");
                 // This step ignores ct; only the SQL steps can be cancelled.
                 versionNumber = GetVersionNumberEF(config);
-                sb.AppendLine($"{versionNumber}");
+                sb.AppendLine(versionNumber);
 
-                sb.Append($@"[SqlConnection] Sprawdzanie flagi READ_COMMITTED_SNAPSHOT... ");
+                sb.Append(@"[SqlConnection] Sprawdzanie flagi READ_COMMITTED_SNAPSHOT... ");
                 var rcsiResult = await DatabasePropertiesManager.CheckReadCommittedSnapshot(config, ct);
-                sb.AppendLine($"{(rcsiResult ? "ON" : "OFF")}");
+                sb.AppendLine(rcsiResult ? "ON" : "OFF");
             }
             catch (Exception exc)
             {

@@ -7,7 +7,7 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.TogglePortableMode
         /// <summary>
         /// Opened under HKEY_CURRENT_USER, so only the current user's setting is read and changed.
         /// </summary>
-        private readonly string _path = $@"SOFTWARE\Mirivan\WPF Asystent";
+        private readonly string _path = @"SOFTWARE\Mirivan\WPF Asystent";
 
         public bool KeyExists()
         {
