@@ -1,4 +1,3 @@
-using Lorviza.WpfAsystentRecoveryTools.Modules.DatabaseDiagnostics;
 using System;
 using System.Data.SqlClient;
 using System.Linq;

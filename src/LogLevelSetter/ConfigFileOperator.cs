@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Security.Principal;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;

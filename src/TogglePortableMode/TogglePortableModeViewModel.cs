@@ -1,5 +1,4 @@
 using Lorviza.WpfAsystentRecoveryTools.Components.RelayCommand;
-using Lorviza.WpfAsystentRecoveryTools.Modules.TogglePortableMode;
 using System;
 using System.Windows.Input;
 using System.ComponentModel;
