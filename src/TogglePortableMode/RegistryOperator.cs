@@ -20,7 +20,7 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.TogglePortableMode
         /// Returns null when the key or the "portable" value is missing, true only for the exact
         /// text "True", otherwise false.
         /// </summary>
-        public bool? ValueExists()
+        public bool? IsPortableModeEnabled()
         {
             using var key = Registry.CurrentUser.OpenSubKey(_path);
             var value = key?.GetValue("portable");

@@ -42,9 +42,9 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.TogglePortableMode
             var keyExists = _registry.KeyExists();
             RegistryKeyStatus = keyExists ? "obecny" : "nieobecny";
 
-            var valueExists = _registry.ValueExists();
+            var portableModeEnabled = _registry.IsPortableModeEnabled();
             // Three states: value missing, value equal to "True" (on) or any other text (off).
-            RegistryValueStatus = valueExists == null ? "nieobecny" : valueExists.Value ? "obecny – tryb portable WŁĄCZONY" : "obecny – tryb portable wyłączony";
+            RegistryValueStatus = portableModeEnabled == null ? "nieobecny" : portableModeEnabled.Value ? "obecny – tryb portable WŁĄCZONY" : "obecny – tryb portable wyłączony";
         }
 
         public ICommand TurnOn { get; }
