@@ -100,12 +100,12 @@ namespace Lorviza.WpfAsystentRecoveryTools.Modules.InstallerRegistryCleaner
             }
         }
 
-        private bool TryDelete(CancellationToken ct, string skn, string path)
+        private bool TryDelete(CancellationToken ct, string subkeyName, string path)
         {
             try
             {
                 // Builds the hive-relative path, e.g. SID + Software\Microsoft\Installer\Products.
-                var subkey = Path.Combine(skn, path);
+                var subkey = Path.Combine(subkeyName, path);
                 using var key = Registry.Users.OpenSubKey(subkey);
 
                 if (key == null)
